@@ -90,7 +90,7 @@ namespace HIS.Workflow.Helpers
                     $"Property '{propertyName}' is read-only on '{entity.GetType().Name}'.");
 
             // Null is passed straight through; on a non-nullable value-type property SetValue
-            // throws.
+            // stores the type's default.
             if (value == null)
             {
                 p.SetValue(entity, null);
