@@ -3,6 +3,7 @@ using HIS.DBConnect;
 using HIS.DBConnect.Entities.ApprovalModule;
 using HIS.DBConnect.Entities.CommonModule;
 using HIS.DBConnect.Entities.UserModule;
+using HIS.Workflow.Engines;
 using HIS.Workflow.Helpers;
 using HIS.Workflow.Services;
 using Microsoft.Data.Sqlite;
@@ -157,6 +158,17 @@ public sealed class WorkflowServiceTests : IDisposable
                 (record.ApprovalLevel, record.WorkflowStatus, record.IsLocked, record.UnderUserApporval, record.VersionNumber, record.IsActive));
             Assert.Equal([1, 2, 3], db.DataApprovalTriagingMaster.Select(x => x.LevelNo).OrderBy(x => x).ToList());
         }
+
+        // The engine saves the final approval of a request whose record is not found.
+        var orphan = await _workflow.CreateRequestAsync(Table, Guid.NewGuid(), "Delete", _tenant, _entity, _clerk);
+        using (var db = Fresh())
+        {
+            var w = db.DataApprovalRequestMaster.Single(x => x.Id == orphan);
+            w.CurrentLevel = w.TotalLevel;
+            await new ApprovalEngine(db).ProcessApprovalAsync(w);
+        }
+        using (var db = Fresh())
+            Assert.Equal("Approved", db.DataApprovalRequestMaster.Single(x => x.Id == orphan).Status);
     }
 
     [Fact]

@@ -91,10 +91,10 @@ namespace HIS.Workflow.Engines
             var entityType = Type.GetType(
                 $"HIS.DBConnect.Entities.CommonModule.{workflow.TableName}, HIS.DBConnect");
 
-            if (entityType == null) return;
+            if (entityType == null) { await _context.SaveChangesAsync(); return; }
 
             var entity = await _context.FindAsync(entityType, workflow.RecordId);
-            if (entity == null) return;
+            if (entity == null) { await _context.SaveChangesAsync(); return; }
 
             // ✅ Handle Update — apply staged data from history
             if (string.Equals(workflow.RequestType, "Update",

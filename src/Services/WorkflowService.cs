@@ -55,7 +55,7 @@ public class WorkflowService : IWorkflowService
             RequestedOn = DateTime.UtcNow,
             TenantId = tenantId,
             EntityId = entityId,
-            CreatedBy = recordId,
+            CreatedBy = requestedBy,
             CreatedOn = DateTime.UtcNow,
             IsActive = true,
             IsDelete = false
