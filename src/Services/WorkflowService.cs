@@ -8,6 +8,7 @@ using HIS.DBConnect.Entities.WorkflowModule;
 using HIS.Workflow.Engines;
 using HIS.Workflow.Helpers;
 using HIS.Workflow.Interfaces;
+using HIS.Workflow.Models.DTO;
 using Microsoft.EntityFrameworkCore;
 
 namespace HIS.Workflow.Services;
@@ -440,7 +441,7 @@ public class WorkflowService : IWorkflowService
         _context.HIS_MasterHistory.Add(history);
     }
 
-    public async Task<HIS.Workflow.Models.DTO.WorkflowStateDTO> GetLatestStateAsync(string tableName, Guid recordId)
+    public async Task<WorkflowStateDTO> GetLatestStateAsync(string tableName, Guid recordId)
     {
         // Latest request by RequestedOn; equal timestamps give no fixed order.
         var w = await _context.DataApprovalRequestMaster
@@ -449,9 +450,9 @@ public class WorkflowService : IWorkflowService
             .FirstOrDefaultAsync();
 
         // No request gives the DTO default: Approved, unlocked, no request id.
-        if (w == null) return new HIS.Workflow.Models.DTO.WorkflowStateDTO();
+        if (w == null) return new WorkflowStateDTO();
 
-        return new HIS.Workflow.Models.DTO.WorkflowStateDTO
+        return new WorkflowStateDTO
         {
             WorkflowRequestId = w.Id,
             Status = w.Status,
@@ -461,7 +462,7 @@ public class WorkflowService : IWorkflowService
         };
     }
 
-    public async Task<Dictionary<Guid, HIS.Workflow.Models.DTO.WorkflowStateDTO>> GetLatestStatesAsync(
+    public async Task<Dictionary<Guid, WorkflowStateDTO>> GetLatestStatesAsync(
         string tableName, IEnumerable<Guid> recordIds)
     {
         var ids = recordIds.ToList();
@@ -474,7 +475,7 @@ public class WorkflowService : IWorkflowService
 
         return requests.ToDictionary(
             w => w.RecordId,
-            w => new HIS.Workflow.Models.DTO.WorkflowStateDTO
+            w => new WorkflowStateDTO
             {
                 WorkflowRequestId = w.Id,
                 Status = w.Status,
